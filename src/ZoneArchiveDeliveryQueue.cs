@@ -271,7 +271,7 @@ internal static class ZoneArchiveDeliveryQueue
     /// one, or null. With no connection passed, the first receipt is returned. A receipt stays
     /// queued until Ack, so repeated calls return the same one.
     /// </summary>
-    internal static (string id, string tag, string[] files)? Next(string steam, object connection = null)
+    internal static (string Id, string Tag, string[] Files)? Next(string steam, object connection = null)
     {
         lock (Gate)
         {
