@@ -127,13 +127,13 @@ internal static class Program
                 System.Console.WriteLine("partners: [" + string.Join(" ", partners) + "], can start group: " + RebirthArchiveApi.CanStartGroup());
                 return true;
             case "group":
-                var members = words.Skip(1).Select(word => (Guid.NewGuid().ToString("N") + ":" + word).Split(':')).ToArray();
+                var members = words.Skip(1).Select(word => (Guid.NewGuid().ToString("N") + ":" + word).Split(':', 3)).ToArray();
                 System.Console.WriteLine("group members: " + string.Join(" ", members.Select(m => string.Join(":", m))));
                 RebirthArchiveApi.RequestGroup(members.Select(m => m[0]).ToArray(), members.Select(m => long.Parse(m[1], CultureInfo.InvariantCulture)).ToArray(),
                     members.Select(m => m[2]).ToArray(), () => members.All(m => Connected(net, long.Parse(m[1], CultureInfo.InvariantCulture))), Reply("group"));
                 return true;
             case "recover":
-                var roster = words.Skip(2).Select(word => word.Split(':')).ToArray();
+                var roster = words.Skip(2).Select(word => word.Split(':', 3)).ToArray();
                 RebirthArchiveApi.RecoverGroup(roster.Select(m => m[0]).ToArray(), roster.Select(m => long.Parse(m[1], CultureInfo.InvariantCulture)).ToArray(),
                     roster.Select(m => m[2]).ToArray(), long.Parse(words[1], CultureInfo.InvariantCulture), Reply("recover"));
                 return true;

@@ -31,8 +31,11 @@ namespace ZoneSavior
                 job.Complete();
                 yield break;
             }
+            // Only what is archived here is destroyed later: a piece placed in a zone after this
+            // and before its reset is in no archive, so it stays.
+            var archived = zones.ToDictionary(zone => zone, ZoneObjects);
             var tag = ZoneBundleStore.WriteAutoArchive(ZNet.instance.GetWorldName(), job.Receipt.WorldUid, zones.Select(zone => (
-                new ZoneBundleFile { Zone = ZoneSaviorZones.ToModel(zone), Objects = ZoneObjects(zone).Select(SavedForm).ToList() },
+                new ZoneBundleFile { Zone = ZoneSaviorZones.ToModel(zone), Objects = archived[zone].Select(SavedForm).ToList() },
                 owners[zone].Select(owner => applicants[owner]).Distinct().ToList())).ToList());
             job.Receipt.Zones = zones.Select(ZoneSaviorZones.ToModel).ToList();
             job.Receipt.Tag = tag;
@@ -43,7 +46,7 @@ namespace ZoneSavior
                 if (i == 0) job.CommitConsent();
                 job.VerifyWorld();
                 job.BeforeMutation(zones[i]);
-                foreach (var zdo in ZoneObjects(zones[i])) ZDOMan.instance.DestroyZDO(zdo);
+                foreach (var zdo in ZoneObjects(zones[i]).Intersect(archived[zones[i]])) ZDOMan.instance.DestroyZDO(zdo);
                 ZoneSystem.instance.m_generatedZones.Remove(zones[i]);
                 ZoneBundleStore.MarkResetCompleted(tag, zones[i]);
                 job.Receipt.ResetZones.Add(ZoneSaviorZones.ToModel(zones[i]));

@@ -353,7 +353,7 @@ namespace ZoneSavior
             {
                 // If another delivery of the same ID already installed it, matching manifest bytes
                 // make this attempt a duplicate, and its staging is discarded. Different bytes
-                // rethrow the original error.
+                // make IsInstalled throw, and the installed archive stays.
                 if (!IsInstalled(
                         restoreId,
                         HashFile(Path.Combine(stagingDirectory, ManifestName))

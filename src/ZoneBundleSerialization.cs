@@ -19,6 +19,7 @@ namespace ZoneSavior
         private static readonly ISerializer Serializer = new SerializerBuilder()
             .ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitNull)
             .DisableAliases()
+            .WithQuotingNecessaryStrings()
             .Build();
         private static readonly IDeserializer Deserializer = new DeserializerBuilder().Build();
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);

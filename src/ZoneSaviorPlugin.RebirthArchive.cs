@@ -185,8 +185,8 @@ namespace ZoneSavior
             {
                 Net = net;
                 Receipt = new RebirthArchiveReceipt { WorldUid = world, Session = worldSession, SteamId = steam, PlayerId = player, RequestId = id };
-                string diagnostics = System.IO.Path.Combine(ZoneSaviorPlugin.DataStorageFullPath, "Diagnostics", "Rebirth", world.ToString(), steam);
-                Path = System.IO.Path.Combine(diagnostics, player + "_" + id + ".yml");
+                string diagnostics = System.IO.Path.Combine(ZoneSaviorPlugin.DataStorageFullPath, "Diagnostics", "Rebirth", world.ToString(CultureInfo.InvariantCulture), steam);
+                Path = System.IO.Path.Combine(diagnostics, FormattableString.Invariant($"{player}_{id}.yml"));
                 marker = System.IO.Path.Combine(diagnostics, "pending.txt");
                 callbacks.Add(callback);
                 Applicants = new List<RebirthApplicant> { new RebirthApplicant { SteamId = steam, PlayerId = player, RequestId = id } };
@@ -238,7 +238,7 @@ namespace ZoneSavior
                 if (receipt.Zones.Count == 0 && receipt.Tag.Length != 0) return false;
                 if (receipt.Zones.Count > 0 && (receipt.MinimumSave <= 0 || string.IsNullOrEmpty(receipt.Tag))) return false;
                 if (receipt.Zones.Count == 0 || receipt.Session == session) return true;
-                return long.TryParse(File.ReadAllText(receiptPath + ".saved"), out var saved) && saved >= receipt.MinimumSave && saved <= loadedSave;
+                return Exists(receiptPath + ".saved") && long.TryParse(File.ReadAllText(receiptPath + ".saved"), out var saved) && saved >= receipt.MinimumSave && saved <= loadedSave;
             }
 
             /// <summary>
@@ -275,7 +275,7 @@ namespace ZoneSavior
                         string receiptPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(marker), recorded);
                         var previous = ZoneBundleSerialization.Deserialize<RebirthArchiveReceipt>(File.ReadAllText(receiptPath));
                         if (previous.SteamId != Receipt.SteamId || previous.WorldUid != Receipt.WorldUid ||
-                            recorded != previous.PlayerId + "_" + previous.RequestId + ".yml" || !Confirmed(previous, receiptPath))
+                            recorded != FormattableString.Invariant($"{previous.PlayerId}_{previous.RequestId}.yml") || !Confirmed(previous, receiptPath))
                             throw new InvalidOperationException("이전 환생 구역 기록을 관리자가 확인해야 합니다 (" + recorded + ").");
                         // An earlier request from this session that is not yet covered by a save
                         // blocks new work until a world save writes its .saved file.

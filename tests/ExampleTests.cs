@@ -59,7 +59,8 @@ namespace ZoneSavior.Tests
         {
             var directory = Path.Combine(Path.GetTempPath(), "zonesavior-example-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
-            var world = Path.Combine(directory, "world.txt");
+            // A world named "null" keeps its name in the archive, which its delivery needs.
+            var world = Path.Combine(directory, "null.txt");
             File.WriteAllLines(world, new[] { "1", PlayerA + " 10 10", PlayerA + " 70 10", PlayerB + " 300 300" });
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

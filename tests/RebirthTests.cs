@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -41,6 +42,13 @@ namespace ZoneSavior.Tests
             // The same request again replays the receipt and leaves a new building alone.
             world.Build(PlayerA, 10, 10);
             Assert.Equal(reply, world.Rebirth(PlayerA, SteamA, id));
+            Assert.Equal(1, world.ObjectsIn(0, 0));
+
+            // A piece built after the zones were archived is not in the archive and stays.
+            RebirthArchiveApi.Request(NewId(), PlayerA, SteamA, world.Listener);
+            world.Build(PlayerB, 20, 20);
+            world.Step();
+            Assert.True(world.Replies[^1].Ok, world.Replies[^1].Reason);
             Assert.Equal(1, world.ObjectsIn(0, 0));
         }
 
@@ -88,21 +96,52 @@ namespace ZoneSavior.Tests
             world.Connect(PlayerB, SteamB);
             world.Build(PlayerA, 10, 10);
             world.Build(PlayerB, 200, 200);
+            world.Connect(1003, SteamC);
+            world.Build(1003, 400, 400);
             var saved = NewId();
             var unsaved = NewId();
+            var duringSave = NewId();
             Assert.True(world.Rebirth(PlayerA, SteamA, saved).Ok);
             world.Save();
+            // This rebirth ends after the save has begun, so that save does not hold it.
+            ZDOMan.instance.PrepareSave();
+            Assert.True(world.Rebirth(1003, SteamC, duringSave).Ok);
+            SaveSystem.EndSave(true);
             Assert.True(world.Rebirth(PlayerB, SteamB, unsaved).Ok);
 
             world.Load();
             world.Connect(PlayerA, SteamA);
             world.Connect(PlayerB, SteamB);
+            world.Connect(1003, SteamC);
+            Assert.StartsWith("PENDING_REVIEW: 이전 환생 구역 기록을 관리자가 확인해야 합니다", world.Rebirth(1003, SteamC, duringSave).Reason);
             Assert.True(world.Rebirth(PlayerA, SteamA, saved).Ok);
             var review = world.Rebirth(PlayerB, SteamB, unsaved);
             Assert.False(review.Ok);
             Assert.StartsWith("PENDING_REVIEW: ", review.Reason);
             // The account stays locked for a new request until an admin looks.
             Assert.StartsWith("PENDING_REVIEW: ", world.Rebirth(PlayerB, SteamB, NewId()).Reason);
+        }
+
+        [Fact]
+        public void A_request_used_alone_is_refused_to_a_group_whatever_minus_sign_the_server_writes()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var minus = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            minus.NumberFormat.NegativeSign = "\u2212";
+            CultureInfo.CurrentCulture = minus;
+            try
+            {
+                using var world = new TestWorld();
+                world.Connect(-PlayerA, SteamA);
+                world.Connect(PlayerB, SteamB);
+                world.Build(-PlayerA, 10, 10);
+                var id = NewId();
+                Assert.True(world.Rebirth(-PlayerA, SteamA, id).Ok);
+                RebirthArchiveApi.RequestGroup(new[] { id, NewId() }, new[] { -PlayerA, PlayerB }, new[] { SteamA, SteamB }, () => true, world.Listener);
+                world.Step();
+                Assert.Equal((false, "PENDING_REVIEW: 이 환생 신청은 이미 단독 요청에 사용되었습니다."), world.Replies[^1]);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace ZoneSavior.Tests
     {
         public const string SteamA = "76561197960287930";
         public const string SteamB = "76561197960287931";
+        public const string SteamC = "76561197960287932";
         public const long PlayerA = 1001, PlayerB = 1002;
         public readonly long Uid = Random.Shared.NextInt64(1, long.MaxValue);
         public readonly List<(bool Ok, string Reason)> Replies = new List<(bool Ok, string Reason)>();
