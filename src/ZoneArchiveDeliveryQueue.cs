@@ -61,7 +61,7 @@ internal static class ZoneArchiveDeliveryQueue
         public long WorldUid { get; set; }
         public long Snapshot { get; set; }
         public string Tag { get; set; } = "";
-        // The ORIGINAL source's frozen membership (#64): delivery follows the complete
+        // The ORIGINAL source's frozen membership: delivery follows the complete
         // until-reset-source archive, so changing a player's assignment afterwards neither
         // fully delivers a partial archive nor denies one to a player in it.
         public string Steam { get; set; } = "";
@@ -189,7 +189,7 @@ internal static class ZoneArchiveDeliveryQueue
             foreach (var pair in ownersByPlayer)
             {
                 // If that player is still connected when this exact chain is resetting, only
-                // they are excluded (ZPKG 7 Unknown). Completion still finishes, and their
+                // they are excluded. Completion still finishes, and their
                 // reconnect (a different connection/WeakReference) receives the archive.
                 var excluded = connectionAtReset != null ? connectionAtReset(pair.Key) : null;
                 // A fresh Id per player; Snapshot stays 0, so nothing is written or handed out
@@ -204,9 +204,9 @@ internal static class ZoneArchiveDeliveryQueue
     // Runs under the save barrier but BEFORE the sealing signal: writing one small receipt
     // per affected player is not worth raising the barrier or touching its snapshot model.
     // A bundle sealed again this save supersedes the snapshot rather than being dropped: the
-    // sealed bytes of a per-save auto-archive change with its own timestamp (#62), and a
+    // sealed bytes of a per-save auto-archive change with its own timestamp, and a
     // receipt left pointing at the pre-crash snapshot would mean no new archive is ever
-    // delivered in that window (#64).
+    // delivered in that window.
     internal static void PrepareSave(long nextSave)
     {
         lock (Gate)
@@ -229,7 +229,7 @@ internal static class ZoneArchiveDeliveryQueue
                 {
                     // No sealing confirmation follows while this receipt is unpersisted, and
                     // completion finishes without its sealed writer. Roll the snapshot back
-                    // so the next save's retry keeps its full write budget (#62).
+                    // so the next save's retry keeps its full write budget.
                     receipt.Snapshot = 0;
                     LogError("Could not persist delivery '" + receipt.Id + "', will retry on the next world save", ex);
                 }
@@ -302,7 +302,7 @@ internal static class ZoneArchiveDeliveryQueue
     }
 
     // Moves the given receipt behind the player's others so failures on it stop standing in
-    // the way of its siblings (#64). Receipts are few and unordered by design, so a linear
+    // the way of its siblings. Receipts are few and unordered by design, so a linear
     // scan is the right tool.
     internal static void Defer(string steam, string id)
     {
