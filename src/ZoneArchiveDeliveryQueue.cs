@@ -175,18 +175,18 @@ internal static class ZoneArchiveDeliveryQueue
             // Groups file names by player: an entry listing two valid ids adds its file to both
             // lists, and an id repeated within one entry counts once, so each player gets a single
             // receipt for all their files.
-            var ownersByPlayer = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            var filesByPlayer = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             foreach (var entry in ZoneBundleStore.GetOriginalRestoreEntries(source))
             {
                 if (entry.DeliverySteamIds == null) continue;
                 foreach (var steam in entry.DeliverySteamIds.Where(IsSteam).Distinct(StringComparer.Ordinal))
                 {
-                    if (!ownersByPlayer.TryGetValue(steam, out var owned))
-                        ownersByPlayer.Add(steam, owned = new List<string>());
+                    if (!filesByPlayer.TryGetValue(steam, out var owned))
+                        filesByPlayer.Add(steam, owned = new List<string>());
                     owned.Add(entry.File);
                 }
             }
-            foreach (var pair in ownersByPlayer)
+            foreach (var pair in filesByPlayer)
             {
                 // If that player is still connected when this exact chain is resetting, only
                 // they are excluded. Completion still finishes, and their

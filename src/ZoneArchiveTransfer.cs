@@ -355,7 +355,7 @@ namespace ZoneSavior
             // Example: 3 files pass, while 0 or 10001 files throw.
             Require(files.Length != 0 && files.Length < MaxFiles);
             var directory = ZoneBundleStore.GetTagDirectory(tag);
-            var front = new Dictionary<string, SourceFile>(StringComparer.Ordinal);
+            var checkedFiles = new Dictionary<string, SourceFile>(StringComparer.Ordinal);
             long raw = 0;
             foreach (var name in files)
             {
@@ -367,7 +367,7 @@ namespace ZoneSavior
                 // The running total is checked after each file, so oversized sets stop before
                 // every file is measured.
                 Require(raw <= MaxTransferBytes);
-                front.Add(name, new SourceFile { Name = name, Path = path, Size = size });
+                checkedFiles.Add(name, new SourceFile { Name = name, Path = path, Size = size });
             }
             // The looser 512 MiB cap above covers only the bundles. The check after this also
             // counts the manifest, which may be up to 16 MiB.
@@ -387,7 +387,7 @@ namespace ZoneSavior
             // The indexer throws if the manifest lists a bundle that was not among the checked
             // files.
             for (int i = 0; i < manifest.Bundles.Count; i++)
-                data.Files[i + 1] = front[manifest.Bundles[i].File];
+                data.Files[i + 1] = checkedFiles[manifest.Bundles[i].File];
             return data;
         }
 
@@ -700,10 +700,10 @@ namespace ZoneSavior
             if (!chat || !((Terminal)chat).m_output) return;
             while (PendingChatReceipts.TryDequeue(out var id))
             {
-                var nativeLine = ZoneSaviorLocalization.Format("zs_archive_received", id);
+                var receivedLine = ZoneSaviorLocalization.Format("zs_archive_received", id);
                 var path = ZoneSaviorLocalization.Format("zs_archive_saved_in",
                     ReceivedZoneArchives.DirectoryFor(id));
-                ((Terminal)chat).AddString("[ZoneSavior] " + nativeLine + "\n" + path);
+                ((Terminal)chat).AddString("[ZoneSavior] " + receivedLine + "\n" + path);
             }
             // Resets the chat's private hide timer to zero through reflection, and only when that
             // field exists and is a float.
