@@ -31,7 +31,7 @@ namespace ZoneSavior
         /// Caps the manifest at 16 MiB, both when it is encoded for sending and before a received
         /// one is read into memory.
         /// </summary>
-        const long MaxManifestBytes = 16L * 1024L * 1024L;
+        internal const long MaxManifestBytes = 16L * 1024L * 1024L;
         /// <summary>
         /// Accepts names like "bundle007_0123456789ab.zonebundle.yml.gz": 3 to 5 digits, then 12
         /// lowercase hex characters. The \A and \z anchors mean a matching name can never contain a

@@ -26,7 +26,7 @@ internal static class ZoneArchiveDeliveryQueue
     /// Upper bound in bytes on a receipt file during recovery; a larger file is rejected before its
     /// text is read into memory.
     /// </summary>
-    private const long MaxReceiptBytes = 16777216L;
+    private const long MaxReceiptBytes = ReceivedZoneArchives.MaxManifestBytes;
 
     // The directory this server instance owns; empty for every other (client) instance.
     private static string directory;

@@ -91,7 +91,7 @@ namespace ZoneSavior
             /// Same size as ChunkBytes, so full chunks reuse this array instead of allocating a new
             /// one.
             /// </summary>
-            public readonly byte[] Buffer = new byte[49152];
+            public readonly byte[] Buffer = new byte[ChunkBytes];
             public Link Destination;
             public string Steam = "";
             public string Id = "";
@@ -382,7 +382,7 @@ namespace ZoneSavior
                 Total = raw + bytes.Length
             };
             Require(data.Total <= MaxTransferBytes && bytes.Length != 0 &&
-                    bytes.Length <= 16 * 1024 * 1024);
+                    bytes.Length <= ReceivedZoneArchives.MaxManifestBytes);
             data.Files[0] = new SourceFile { Name = "manifest.yml", Size = bytes.Length };
             // The indexer throws if the manifest lists a bundle that was not among the checked
             // files.
@@ -585,7 +585,7 @@ namespace ZoneSavior
                 Require(offset == 0 &&
                         (download.Index == 0 ? name == "manifest.yml" : ReceivedZoneArchives.IsBundleFileName(name)) &&
                         size > 0 &&
-                        size <= (download.Index == 0 ? 16L * 1024 * 1024 : MaxBundleBytes) &&
+                        size <= (download.Index == 0 ? ReceivedZoneArchives.MaxManifestBytes : MaxBundleBytes) &&
                         size <= download.Total - download.Written);
                 download.FileSize = size;
                 // CreateNew makes a repeated file name in one archive fail instead of overwriting.
