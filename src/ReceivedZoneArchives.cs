@@ -67,7 +67,6 @@ namespace ZoneSavior
 
         public static bool IsRestoreId(string id)
         {
-            Guid parsed;
             // The total length must be the 7-character prefix plus 32 hex characters. The final
             // round-trip comparison rejects forms that TryParseExact accepts but that are not
             // canonical; for example, uppercase hex parses, yet "N" formatting is lowercase, so
@@ -77,7 +76,7 @@ namespace ZoneSavior
                 && Guid.TryParseExact(
                     id.Substring(IdPrefix.Length),
                     "N",
-                    out parsed
+                    out var parsed
                 )
                 && id == IdPrefix + parsed.ToString("N");
         }
@@ -254,7 +253,6 @@ namespace ZoneSavior
             var full = Path.GetFullPath(directory);
             var name = Path.GetFileName(full);
             var prefix = ".incoming-" + restoreId + "-";
-            Guid uid;
             // Reverses CreateStagingDirectory's naming: the parent must be exactly ReceivedRoot
             // (ordinal comparison of full paths), and the name must be the prefix followed by a
             // GUID.
@@ -264,7 +262,7 @@ namespace ZoneSavior
                 || !Guid.TryParseExact(
                     name.Substring(prefix.Length),
                     "N",
-                    out uid
+                    out _
                 ))
                 throw new InvalidDataException("Invalid incoming archive directory.");
             RequirePlainDirectory(ReceivedRoot);
@@ -333,7 +331,6 @@ namespace ZoneSavior
                     ref budget
                 );
                 RequireSourceTag(manifest, bundle);
-                string reason;
                 // The zone, object and byte totals accumulate across bundles, so the archive is
                 // judged as a whole, not file by file.
                 if (!ZoneBundleCommands.TryAddArchiveLoadBudget(
@@ -341,7 +338,7 @@ namespace ZoneSavior
                         ref loadZones,
                         ref loadObjects,
                         ref loadBytes,
-                        out reason
+                        out var reason
                     ))
                     throw new InvalidDataException(reason);
             }

@@ -123,7 +123,7 @@ internal static class ZoneArchiveDeliveryQueue
                         // renamed aside instead of delivered.
                         if (receipt.Snapshot > loadedSave)
                         {
-                            System.IO.File.Move(path, path + ".unconfirmed");
+                            File.Move(path, path + ".unconfirmed");
                             continue;
                         }
                         AddReady(receipt);
@@ -278,7 +278,7 @@ internal static class ZoneArchiveDeliveryQueue
             if (!Ready.TryGetValue(steam, out var list) || list.Count == 0) return null;
             // A collected WeakReference has a null Target, which never equals a live connection,
             // so the exclusion lapses on its own.
-            var receipt = list.Find(item => connection == null || !object.ReferenceEquals(item.ExcludedConnection?.Target, connection));
+            var receipt = list.Find(item => connection == null || !ReferenceEquals(item.ExcludedConnection?.Target, connection));
             return receipt == null ? null : (receipt.Id, receipt.Tag, receipt.Files);
         }
     }

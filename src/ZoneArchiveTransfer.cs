@@ -341,7 +341,7 @@ namespace ZoneSavior
             return Player.m_localPlayer != null &&
                    ZoneSaviorSteamIds.TryGetDeliverySteamId(
                        ZonePlayerIdentity.ResolveLocalPlatformId(Player.m_localPlayer.GetPlayerID()),
-                       out var local) && local == steam ? (object)net : null;
+                       out var local) && local == steam ? net : null;
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace ZoneSavior
             {
                 Require(Account(send.Destination) == send.Steam);
                 send.Input = send.Index == 0
-                    ? (Stream)new MemoryStream(send.Data.Manifest, false)
+                    ? new MemoryStream(send.Data.Manifest, false)
                     : File.OpenRead(file.Path);
                 // A bundle whose size changed since Prepare measured it fails the upload rather
                 // than sending bytes that do not match the Offer.
@@ -744,7 +744,7 @@ namespace ZoneSavior
         /// </summary>
         private static void ObserveFailure(Task pending)
         {
-            pending.ContinueWith(t => { var ignored = t.Exception; },
+            pending.ContinueWith(t => { _ = t.Exception; },
                 TaskContinuationOptions.OnlyOnFaulted);
         }
 

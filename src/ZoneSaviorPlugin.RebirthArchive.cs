@@ -69,7 +69,7 @@ namespace ZoneSavior
             private static void Postfix(ZNet __instance)
             {
                 loadedWorld = __instance;
-                loadedSave = (long)SaveSystem.GetSaveNumber();
+                loadedSave = SaveSystem.GetSaveNumber();
                 session = Guid.NewGuid().ToString("N");
                 ResetSaveReceipts(loadedSave);
                 if (ZNet.m_loadError)
@@ -117,7 +117,7 @@ namespace ZoneSavior
             private static void Postfix(ZDOMan __instance)
             {
                 if (loadedWorld == null || loadedWorld != ZNet.instance || __instance != ZDOMan.instance) return;
-                var revision = (long)(SaveSystem.GetSaveNumber() + 1);
+                long revision = SaveSystem.GetSaveNumber() + 1;
                 PrepareRebirthReceipts(revision);
                 ZoneArchiveDeliveryQueue.PrepareSave(revision);
             }
@@ -132,7 +132,7 @@ namespace ZoneSavior
             private static void Postfix(bool writeOK)
             {
                 if (!writeOK) return;
-                var saved = (long)SaveSystem.GetSaveNumber();
+                long saved = SaveSystem.GetSaveNumber();
                 ConfirmRebirthReceipts(saved);
                 ZoneArchiveDeliveryQueue.Saved(saved);
             }
@@ -711,7 +711,7 @@ namespace ZoneSavior
             bool found = false;
             foreach (var peer in ZNet.instance.GetPeers())
             {
-                if (peer == null || !(bool)peer.IsReady()) continue;
+                if (peer == null || !peer.IsReady()) continue;
                 long peerId = peer.m_playerID;
                 if (peerId == 0 && !peer.m_characterID.IsNone()) peerId = ZDOMan.instance.GetZDO(peer.m_characterID)?.GetLong(ZDOVars.s_playerID, 0L) ?? 0L;
                 if (peerId != id) continue;
