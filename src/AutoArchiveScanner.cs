@@ -125,8 +125,7 @@ namespace ZoneSavior
         private static string ConnectedSteamId(long player)
         {
             foreach (var peer in ZNet.instance.GetPeers())
-                if (peer.IsReady() && peer.m_playerID == player && ZNet.m_onlineBackend == OnlineBackendType.Steamworks && peer.m_socket is ZSteamSocket &&
-                    ZoneSaviorSteamIds.TryGetDeliverySteamId(ZonePlayerIdentity.ResolvePeerPlatformId(peer, player), out var steam)) return steam;
+                if (peer.m_playerID == player && ZoneArchiveTransfer.RemoteAccount(peer) is var steam && steam.Length != 0) return steam;
             return !ZNet.instance.IsDedicated() && Player.m_localPlayer && Player.m_localPlayer.GetPlayerID() == player &&
                 ZoneSaviorSteamIds.TryGetDeliverySteamId(ZonePlayerIdentity.ResolveLocalPlatformId(player), out var local) ? local : null;
         }

@@ -317,7 +317,7 @@ namespace ZoneSavior
                 out var steam) ? steam : "";
         }
 
-        private static string RemoteAccount(ZNetPeer peer)
+        internal static string RemoteAccount(ZNetPeer peer)
         {
             // Remote accounts resolve only on the Steamworks backend over a ZSteamSocket; any
             // other connection yields an empty string.
